@@ -1,5 +1,5 @@
 using System.IO;
-using System.IO.Enumeration;
+using Microsoft.IO.Enumeration;
 
 namespace Desktop.WinForms;
 

@@ -688,7 +688,7 @@ public sealed class FolderBrowserDocument : Form
 				foreach (var entry in entries.Where(item => item.IsDirectory || filter == BrowserFileCategory.All || (item.Category & filter) != 0))
 				{
 					var groupName = entry.IsDirectory ? "Folders" : BrowserFileSystem.CategoryName(entry.Category);
-					if (!groups.TryGetValue(groupName, out var group)) { group = new ListViewGroup(groupName, HorizontalAlignment.Left) { CollapsedState = ListViewGroupCollapsedState.Expanded }; groups.Add(groupName, group); _list.Groups.Add(group); }
+					if (!groups.TryGetValue(groupName, out var group)) { group = new ListViewGroup(groupName, HorizontalAlignment.Left); groups.Add(groupName, group); _list.Groups.Add(group); }
 					var size = BrowserFileSystem.FormatSize(entry.Size);
 					// Image items get no tooltip, because the hover thumbnail takes its place and
 					// the two would overlap.
