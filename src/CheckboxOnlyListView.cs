@@ -7,12 +7,20 @@ namespace Desktop.WinForms;
 /// </summary>
 internal sealed class CheckboxOnlyListView : ListView
 {
-	protected override void OnItemCheck(ItemCheckEventArgs ice)
+	private bool _undoing;
+
+	protected override void OnItemChecked(ItemCheckedEventArgs e)
 	{
-		// A change made while a mouse button is down comes from a click; it is kept only when the
-		// pointer is on the item's check box. Code sets checks with no button held.
-		if (MouseButtons != MouseButtons.None && HitTest(PointToClient(MousePosition)).Location != ListViewHitTestLocations.StateImage)
-			ice.NewValue = ice.CurrentValue;
-		base.OnItemCheck(ice);
+		// A change made while a mouse button is down comes from a click; one that is not on the
+		// item's check box is undone. Code sets checks with no button held. Mono ignores a
+		// NewValue changed in ItemCheck, so the change is undone here, after it is made.
+		if (!_undoing && MouseButtons != MouseButtons.None && HitTest(PointToClient(MousePosition)).Location != ListViewHitTestLocations.StateImage)
+		{
+			_undoing = true;
+			try { e.Item.Checked = !e.Item.Checked; }
+			finally { _undoing = false; }
+			return;
+		}
+		base.OnItemChecked(e);
 	}
 }
