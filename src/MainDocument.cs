@@ -52,7 +52,7 @@ public sealed partial class MainDocument : Form
 		return document;
 	}
 
-	private void AddToFavorites(string folder)
+	internal void AddToFavorites(string folder)
 	{
 		if (!UpdateSettings(settings => settings.Favorites.Add(new(BrowserFileSystem.GetPathLeaf(folder), folder)))) return;
 		foreach (var document in MdiChildren.OfType<FolderBrowserDocument>()) _ = document.RefreshFavoritesAsync();
