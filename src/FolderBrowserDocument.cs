@@ -576,6 +576,9 @@ public sealed class FolderBrowserDocument : Form
 			// only the hidden-share rule applies, because share names carry no file attributes.
 			var names = await Task.Run(() => BrowserFileSystem.EnumerateDirectories(path).Where(directory => { if (BrowserFileSystem.IsServerRoot(path)) return includeHidden || !BrowserFileSystem.IsHiddenServerShare(path, directory); var attributes = File.GetAttributes(directory); return (attributes & FileAttributes.ReparsePoint) == 0 && BrowserFileSystem.IsVisible(attributes, includeHidden, includeSystem); }).OrderBy(directory => directory, StringComparer.OrdinalIgnoreCase).ToArray(), _lifetime.Token);
 			if (IsDisposed || node.TreeView != _tree) return; // Do not mutate a tree that has been rebuilt from manually typed/drive navigation while this I/O was running.
+			// A concurrent load of the same node (an expand beside a navigation) may have filled it
+			// already; replacing its children would detach the nodes that navigation is walking.
+			if (!node.Nodes.Cast<TreeNode>().Any(child => child.Text == "Loading...")) return;
 			// Clear is done only after enumeration has succeeded, so on failure the placeholder is
 			// still there to be swapped for "Unavailable" below.
 			node.Nodes.Clear();
