@@ -32,8 +32,8 @@ public class MainDocumentTests
 	[Fact]
 	public void A_malformed_settings_file_shows_as_the_documents_status()
 	{
-		using var app = Ui.Start(Ui.Settings("{ \"Servers\": [ "));
-		Ui.Pump();
+		using var app = Ui.Start(Ui.Settings("{ \"Servers\": [ "), ready: _ => true);
+		Ui.Pump(1000);
 		Ui.Button(app.Browser, "Find servers").PerformClick();
 		Ui.WaitUntil(() => Ui.Status(app.Browser).StartsWith("Could not load configured servers:"));
 	}

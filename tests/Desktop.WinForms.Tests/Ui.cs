@@ -63,13 +63,13 @@ internal static class Ui
 		return folder;
 	}
 
-	/// <summary>Starts the main window over a settings folder, as Program does, and waits for its folder browser.</summary>
-	public static App Start(string? settingsFolder = null)
+	/// <summary>Starts the main window over a settings folder, as Program does, and waits for its folder browser to be ready (by default, its favourites bar filled, the last step of its start).</summary>
+	public static App Start(string? settingsFolder = null, Func<FolderBrowserDocument, bool>? ready = null)
 	{
 		SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 		var main = new MainDocument(settingsFolder ?? TempFolder());
 		main.Show();
-		WaitUntil(() => main.MdiChildren.OfType<FolderBrowserDocument>().Any(browser => Favorites(browser).Controls.Count > 0 || Status(browser).StartsWith("Could not")));
+		WaitUntil(() => main.MdiChildren.OfType<FolderBrowserDocument>().Any(ready ?? (browser => Favorites(browser).Controls.Count > 0)));
 		return new App(main, main.MdiChildren.OfType<FolderBrowserDocument>().First());
 	}
 
