@@ -106,7 +106,7 @@ public sealed partial class MainDocument : Form
 		async Task LoadAsync()
 		{
 			// A reload replaces the earlier tiles, and the service that was decoding for them.
-			if (service is not null) { service.Cancel(); await service.DisposeAsync(); }
+			if (service is not null) await service.DisposeAsync();
 			var current = service = new FileBrowserThumbnailService(CancellationToken.None);
 			try
 			{
@@ -144,7 +144,8 @@ public sealed partial class MainDocument : Form
 		browser.FormClosed += async (_, _) =>
 		{
 			FileTransferNotifications.Completed -= transferred;
-			if (service is not null) { service.Cancel(); await service.DisposeAsync(); }
+			// Disposing cancels the service's decoding and waits for its workers.
+			if (service is not null) await service.DisposeAsync();
 		};
 		browser.Show();
 		_ = LoadAsync();
