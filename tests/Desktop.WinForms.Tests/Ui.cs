@@ -66,7 +66,8 @@ internal static class Ui
 	/// <summary>Starts the main window over a settings folder, as Program does, and waits for its folder browser to be ready (by default, its favourites bar filled, the last step of its start).</summary>
 	public static App Start(string? settingsFolder = null, Func<FolderBrowserDocument, bool>? ready = null)
 	{
-		SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+		WindowsFormsSynchronizationContext.AutoInstall = false;
+		SynchronizationContext.SetSynchronizationContext(new TestThreadContext());
 		var main = new MainDocument(settingsFolder ?? TempFolder());
 		main.Show();
 		WaitUntil(() => main.MdiChildren.OfType<FolderBrowserDocument>().Any(ready ?? (browser => Favorites(browser).Controls.Count > 0)));
@@ -90,6 +91,18 @@ internal static class Ui
 	public static ListView List(FolderBrowserDocument browser) => Find<CheckboxOnlyListView>(browser);
 
 	public static string[] Names(FolderBrowserDocument browser) => List(browser).Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
+
+	/// <summary>Posts continuations to the thread that runs the test. Mono's WindowsFormsSynchronizationContext posts them all to one control, made on the first thread that used it, and xunit may run a later test on another thread, whose message loop would never see them.</summary>
+	private sealed class TestThreadContext : SynchronizationContext
+	{
+		private readonly Control _control = new();
+
+		public TestThreadContext() => _control.CreateControl();
+
+		public override void Post(SendOrPostCallback callback, object? state) => _control.BeginInvoke(callback, state);
+
+		public override void Send(SendOrPostCallback callback, object? state) => _control.Invoke(callback, state);
+	}
 
 	public sealed class App(MainDocument main, FolderBrowserDocument browser) : IDisposable
 	{
