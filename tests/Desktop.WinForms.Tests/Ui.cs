@@ -68,6 +68,9 @@ internal static class Ui
 	{
 		WindowsFormsSynchronizationContext.AutoInstall = false;
 		SynchronizationContext.SetSynchronizationContext(new TestThreadContext());
+		// The pointer is parked off the window, where the display's own pointer events cannot move
+		// over the lists and undo the ones a test raises.
+		Cursor.Position = new Point(Screen.PrimaryScreen.Bounds.Right - 1, Screen.PrimaryScreen.Bounds.Bottom - 1);
 		var main = new MainDocument(settingsFolder ?? TempFolder());
 		main.Show();
 		WaitUntil(() => main.MdiChildren.OfType<FolderBrowserDocument>().Any(ready ?? (browser => Favorites(browser).Controls.Count > 0)));
