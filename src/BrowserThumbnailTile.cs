@@ -18,6 +18,7 @@ internal sealed class BrowserThumbnailTile : Panel
 		AutoEllipsis = true,
 		TextAlign = ContentAlignment.MiddleLeft,
 	};
+	private Image? _icon;
 	private Point _dragOrigin;
 	private bool _dragStarted;
 
@@ -86,8 +87,8 @@ internal sealed class BrowserThumbnailTile : Panel
 		_name.SetBounds(34, 310, ClientSize.Width - 42, 34);
 		_check.SetBounds(6, 310, 22, 24);
 		// The old image is disposed only after the PictureBox has moved to the new one, so it
-		// never paints a disposed bitmap.
-		old?.Dispose();
+		// never paints a disposed bitmap; an icon from SetIcon stays with its caller.
+		if (!ReferenceEquals(old, _icon)) old?.Dispose();
 	}
 
 	internal void SetIcon(Image image)
@@ -96,7 +97,7 @@ internal sealed class BrowserThumbnailTile : Panel
 		_picture.SizeMode = PictureBoxSizeMode.CenterImage;
 		// The previous image is not disposed here, so ownership of icon images stays with the
 		// caller.
-		_picture.Image = image;
+		_picture.Image = _icon = image;
 	}
 
 	internal void SetThumbnailError(string message)
@@ -145,7 +146,7 @@ internal sealed class BrowserThumbnailTile : Panel
 		{
 			Image? thumbnail = _picture.Image;
 			_picture.Image = null;
-			thumbnail?.Dispose();
+			if (!ReferenceEquals(thumbnail, _icon)) thumbnail?.Dispose();
 		}
 
 		base.Dispose(disposing);

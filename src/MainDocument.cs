@@ -119,7 +119,10 @@ public sealed partial class MainDocument : Form
 				foreach (var tile in tiles.Except(images))
 				{
 					using var icon = BrowserFileSystem.GetIcon(tile.Entry.Path, tile.Entry.IsDirectory);
-					tile.SetIcon(icon.ToBitmap());
+					// The tile leaves its icon to the caller, so the bitmap goes when the tile does.
+					var image = icon.ToBitmap();
+					tile.SetIcon(image);
+					tile.Disposed += (_, _) => image.Dispose();
 				}
 				var processing = current.ProcessAsync(images);
 				await foreach (var result in current.Results.ReadAllAsync(current.CancellationToken)) ApplyThumbnail(result);

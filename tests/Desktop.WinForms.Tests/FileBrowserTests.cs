@@ -16,5 +16,15 @@ public class FileBrowserTests
 		Ui.WaitUntil(() => Ui.Find<PictureBox>(tiles[0]).Image is not null);
 		Assert.Equal(new Size(600, 300), Ui.Find<PictureBox>(tiles[0]).Image.Size);
 		Assert.Equal("b.png (preview unavailable)", Ui.Find<Label>(tiles[1]).Text);
+
+		// An icon stays its caller's: neither the tile's end nor a later thumbnail disposes it.
+		using var icon = new Bitmap(16, 16);
+		var first = new BrowserThumbnailTile(tiles[1].Entry);
+		first.SetIcon(icon);
+		first.Dispose();
+		using var second = new BrowserThumbnailTile(tiles[1].Entry);
+		second.SetIcon(icon);
+		second.SetThumbnail(new Bitmap(1, 300));
+		Assert.Equal(16, icon.Width);
 	}
 }
