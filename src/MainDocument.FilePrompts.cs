@@ -39,6 +39,7 @@ internal sealed class FileTransferPromptDocument : Form
     private readonly string[] _sourcePaths;
     private readonly string _destination;
     private readonly Action<Exception, string> _report;
+    private bool _transferring;
     private readonly Label _status = new()
     {
         Dock = DockStyle.Bottom,
@@ -111,6 +112,9 @@ internal sealed class FileTransferPromptDocument : Form
 
     private async Task TransferAsync(bool move)
     {
+        // A click while a transfer runs starts no second one over the same files.
+        if (_transferring) return;
+        _transferring = true;
         try
         {
             // Destination collision checks can be slow on removable drives and network shares.
@@ -166,6 +170,10 @@ internal sealed class FileTransferPromptDocument : Form
             FileTransferNotifications.Publish(_sourcePaths, _destination);
             _status.Text = "Transfer failed: " + exception.Message;
             _report(exception, move ? "Move selected files" : "Copy selected files");
+        }
+        finally
+        {
+            _transferring = false;
         }
     }
 }

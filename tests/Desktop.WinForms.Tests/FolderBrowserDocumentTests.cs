@@ -109,20 +109,30 @@ public class FolderBrowserDocumentTests
 	{
 		var source = Ui.TempFolder();
 		var destination = Ui.TempFolder();
-		var photo = Ui.File(source, "photo.png", "new");
+		// Large enough that the copy still runs when the prompt's button is clicked a second time.
+		var photo = Ui.File(source, "photo.png", new string('n', 32 << 20));
 		var notes = Ui.File(source, "notes.txt");
 		Ui.File(destination, "photo.png", "old");
 		using var app = Ui.Start();
 		Ui.Browse(app.Browser, destination);
 
-		Drop(app.Browser, photo).PerformClick();
-		Ui.WaitUntil(() => Ui.Names(app.Browser).Contains("photo (2).png"));
-		Assert.Equal("new", File.ReadAllText(Path.Combine(destination, "photo (2).png")));
-		Assert.True(File.Exists(photo));
-
 		Drop(app.Browser, notes, "Move").PerformClick();
 		Ui.WaitUntil(() => Ui.Names(app.Browser).Contains("notes.txt"));
 		Assert.False(File.Exists(notes));
+
+		// A second click while the copy runs starts no second transfer; a prompt that has closed takes no click.
+		var published = 0;
+		EventHandler<FileTransferCompletedEventArgs> count = (_, _) => published++;
+		FileTransferNotifications.Completed += count;
+		var copy = Drop(app.Browser, photo);
+		copy.PerformClick();
+		if (!copy.IsDisposed) copy.PerformClick();
+		Ui.WaitUntil(() => Ui.Names(app.Browser).Contains("photo (2).png"));
+		Ui.Pump();
+		FileTransferNotifications.Completed -= count;
+		Assert.Equal(1, published);
+		Assert.Equal(File.ReadAllText(photo), File.ReadAllText(Path.Combine(destination, "photo (2).png")));
+		Assert.True(File.Exists(photo));
 
 		var refused = Drop(app.Browser, Path.Combine(destination, "photo.png"));
 		refused.PerformClick();
