@@ -302,7 +302,7 @@ internal static class BrowserFileSystem {
     public static Icon GetIcon(string path, bool directory) {
         if (!directory) {
             // The returned icon is a clone, so the caller owns it and can dispose it freely.
-            try { if (Icon.ExtractAssociatedIcon(path) is { } icon) return (Icon)icon.Clone(); }
+            try { if (Icon.ExtractAssociatedIcon(path) is { } icon) using (icon) return (Icon)icon.Clone(); }
             catch (Exception exception) when (exception is ArgumentException or IOException or UnauthorizedAccessException or ExternalException) {
                 Log.Debug(exception, "Unable to read the shell icon for {FilePath}", path);
             }

@@ -675,8 +675,10 @@ public sealed class FolderBrowserDocument : Form
 		_status.Text = $"Loading {folder}...";
 		try
 		{
-			// The checkbox states are read inside the worker lambda.
-			var entries = await Task.Run(() => BrowserFileSystem.ReadEntries(folder, _hidden.Checked, _system.Checked, _lifetime.Token), _lifetime.Token);
+			// The checkbox states are read here on the UI thread, not by the worker.
+			var includeHidden = _hidden.Checked;
+			var includeSystem = _system.Checked;
+			var entries = await Task.Run(() => BrowserFileSystem.ReadEntries(folder, includeHidden, includeSystem, _lifetime.Token), _lifetime.Token);
 			// A newer refresh started while this one was reading, so these entries are stale.
 			if (IsDisposed || request != _refreshId) return;
 			var filter = SelectedCategory();
