@@ -15,6 +15,7 @@ internal static class BrowserFileSystem {
     private const int ErrorNoMoreItems = 259;
     private const uint DiskTreeShare = 0;
     private const uint ServerTypeAll = uint.MaxValue;
+    private const uint MaxPreferredLength = uint.MaxValue;
     private const uint ResourceGlobalNet = 2;
     private const uint ResourceTypeDisk = 1;
     private const uint ResourceDisplayTypeServer = 2;
@@ -107,7 +108,7 @@ internal static class BrowserFileSystem {
         do {
             var buffer = IntPtr.Zero;
             try {
-                result = NetShareEnum(path, 1, out buffer, ServerTypeAll, out var entriesRead, out _, ref resume);
+                result = NetShareEnum(path, 1, out buffer, MaxPreferredLength, out var entriesRead, out _, ref resume);
 
                 // Partial batches still hold valid entries, so both success codes are read.
                 if (result is Win32Success or ErrorMoreData) {
@@ -161,7 +162,7 @@ internal static class BrowserFileSystem {
             while (true) {
                 var buffer = Marshal.AllocHGlobal(bufferSize);
                 // uint.MaxValue as the count asks for as many entries as fit in the buffer.
-                var count = ServerTypeAll;
+                var count = uint.MaxValue;
                 var size = (uint)bufferSize;
                 try {
                     result = WNetEnumResource(enumeration, ref count, buffer, ref size);
@@ -256,7 +257,7 @@ internal static class BrowserFileSystem {
             try {
                 // The null server means the local machine asks its browse list. Level 101 matches
                 // ServerInfo101, and any failure code throws.
-                result = NetServerEnum(null, 101, out buffer, ServerTypeAll, out var read, out _, ServerTypeAll, null, ref resume);
+                result = NetServerEnum(null, 101, out buffer, MaxPreferredLength, out var read, out _, ServerTypeAll, null, ref resume);
                 if (result is Win32Success or ErrorMoreData) {
                     var size = Marshal.SizeOf<ServerInfo101>();
                     for (var index = 0; index < read; index++) {
