@@ -133,11 +133,10 @@ internal static class BrowserFileSystem {
         // error messages are joined into one IOException.
         if (result == Win32Success) return shares.OrderBy(item => item, StringComparer.OrdinalIgnoreCase).ToArray();
 
-        var shareEnumerationResult = result;
         try {
             return EnumerateNetworkResourceShares(path);
         } catch (Win32Exception fallbackException) {
-            throw new IOException($"Could not list shares on {path}. NetShareEnum failed: {new Win32Exception(shareEnumerationResult).Message} Network resource enumeration failed: {fallbackException.Message}", fallbackException);
+            throw new IOException($"Could not list shares on {path}. NetShareEnum failed: {new Win32Exception(result).Message} Network resource enumeration failed: {fallbackException.Message}", fallbackException);
         }
     }
 

@@ -480,9 +480,8 @@ public sealed class FolderBrowserDocument : Form
 					// Each drive gets its own try block so that one drive DriveInfo rejects does
 					// not stop the rest from being listed.
 					var drive = new DriveInfo(path);
-					var label = path;
 					var imageKey = drive.DriveType == DriveType.Network ? "network" : "drive";
-					var node = new TreeNode(label, _icons.Images.IndexOfKey(imageKey), _icons.Images.IndexOfKey(imageKey)) { Tag = path, ToolTipText = path };
+					var node = new TreeNode(path, _icons.Images.IndexOfKey(imageKey), _icons.Images.IndexOfKey(imageKey)) { Tag = path, ToolTipText = path };
 					node.Nodes.Add(new TreeNode("Loading..."));
 					_tree.Nodes.Add(node);
 				}
