@@ -8,6 +8,7 @@ namespace Desktop.WinForms;
 /// </summary>
 public sealed class WindowLayoutService
 {
+	private static readonly JsonSerializerOptions LayoutFormat = new() { WriteIndented = true };
 	private readonly string _path;
 	private readonly Dictionary<string, int> _distances;
 
@@ -58,7 +59,7 @@ public sealed class WindowLayoutService
 		try
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-			File.WriteAllText(_path, JsonSerializer.Serialize(_distances, new JsonSerializerOptions { WriteIndented = true }));
+			File.WriteAllText(_path, JsonSerializer.Serialize(_distances, LayoutFormat));
 		}
 		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
 		{
